@@ -8,7 +8,6 @@ using SDM.Flow.Abstractions.Metadata;
 using SDM.Flow.Models;
 using SDM.Motion.Abstractions;
 using SDM.Motion.Models;
-using SDM.Plugin.SDK.Flow;
 using SDM.Plugin.SDK.Registration;
 using SDM.Variable.Models;
 using System.Collections.Generic;
@@ -268,10 +267,10 @@ namespace Plugin.FlowNodes.Motion.Nodes
                     return (Array.Empty<IMotionAxis>(), $"第{i + 1}个回零轴未设置");
 
                 var resolved = HardwareAxisBinding.ResolveAxisHandle(target.Axis, _hardwareHandles, $"第{i + 1}个回零轴");
-                if (resolved.error != null)
-                    return (Array.Empty<IMotionAxis>(), resolved.error);
+                if (resolved.Error != null)
+                    return (Array.Empty<IMotionAxis>(), resolved.Error);
 
-                axes.Add(resolved.axis);
+                axes.Add(resolved.AxisHandle);
             }
 
             // Duplicates are detected by Key, or by Name when Key is blank. Homing the same axis

@@ -1,8 +1,8 @@
 using System.Globalization;
-using BRAVANIA.Flow.Abstractions;
-using BRAVANIA.Flow.Abstractions.Values;
-using BRAVANIA.Motion.Abstractions;
-using BRAVANIA.Variable.Models;
+using SDM.Flow.Abstractions;
+using SDM.Flow.Abstractions.Values;
+using SDM.Motion.Abstractions;
+using SDM.Variable.Models;
 
 namespace Plugin.FlowNodes.Motion.Nodes;
 

@@ -1,14 +1,14 @@
 using System.Text.Json.Serialization;
 using Plugin.FlowNodes.Motion.Support;
-using BRAVANIA.Core.Abstractions;
-using BRAVANIA.Equipment.Abstractions;
-using BRAVANIA.Flow.Abstractions;
-using BRAVANIA.Flow.Abstractions.Metadata;
-using BRAVANIA.Flow.Abstractions.Values;
-using BRAVANIA.Flow.Models;
-using BRAVANIA.HardwarePackages.Contracts.Endpoints;
-using BRAVANIA.Motion.Abstractions;
-using BRAVANIA.Variable.Models;
+using SDM.Core.Abstractions;
+using SDM.Equipment.Abstractions;
+using SDM.Flow.Abstractions;
+using SDM.Flow.Abstractions.Metadata;
+using SDM.Flow.Abstractions.Values;
+using SDM.Flow.Models;
+using SDM.HardwarePackages.Contracts.Endpoints;
+using SDM.Motion.Abstractions;
+using SDM.Variable.Models;
 
 namespace Plugin.FlowNodes.Motion.Nodes;
 

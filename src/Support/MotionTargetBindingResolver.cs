@@ -116,12 +116,14 @@ internal static class MotionTargetBindingResolver
                 string op = parameter.Operator?.Trim() ?? string.Empty;
                 if (!Operators.Contains(op))
                     return (null, "比较符无效: " + op);
+                if (parameter.Right == null || parameter.Right.IsEmpty)
+                    return (null, "右值未设置");
                 return (new ContinuousMoveWaitCondition
                 {
                     Mode = "Variable",
                     Left = parameter.Left,
                     Operator = op,
-                    Right = parameter.Right ?? ParamValue.None
+                    Right = parameter.Right
                 }, null);
             }
             default:

@@ -45,6 +45,8 @@ public class SupportTests
 
         parameter = new MotionWaitConditionParameter { Mode = "Variable", Left = new ResourceValue("n"), Operator = "==" };
         Assert.Equal("比较符无效: ==", MotionTargetBindingResolver.ResolveContinuousMoveWaitCondition(parameter, Context).Error);
+        parameter.Operator = "!=";
+        Assert.Equal("右值未设置", MotionTargetBindingResolver.ResolveContinuousMoveWaitCondition(parameter, Context).Error);
     }
 
     [Fact]

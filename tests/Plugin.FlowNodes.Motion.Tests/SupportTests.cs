@@ -33,20 +33,20 @@ public class SupportTests
     }
 
     [Theory]
-    [InlineData("Time", "运行时长必须大于0: 0")]
-    [InlineData("DI", "DI 点位未设置")]
-    [InlineData("DO", "DO 点位未设置")]
-    [InlineData("Variable", "左值未设置")]
-    [InlineData("Speed", "等待方式无效: Speed")]
-    public void Each_wait_mode_checks_its_own_items(string mode, string error)
+    [InlineData("Time", "=", "运行时长必须大于0: 0")]
+    [InlineData("DI", "=", "DI 点位未设置")]
+    [InlineData("DO", "=", "DO 点位未设置")]
+    [InlineData("Variable", "", "左值未设置")]
+    [InlineData("Variable", "==", "比较符无效: ==")]
+    [InlineData("Variable", "!=", "右值未设置")]
+    [InlineData("Speed", "=", "等待方式无效: Speed")]
+    public void Each_wait_mode_checks_its_own_items(string mode, string op, string error)
     {
-        var parameter = new MotionWaitConditionParameter { Mode = mode, TimeMs = LiteralValue.OfInt(0) };
+        var parameter = new MotionWaitConditionParameter
+        {
+            Mode = mode, TimeMs = LiteralValue.OfInt(0), Operator = op, Left = op == "" ? ParamValue.None : new ResourceValue("n")
+        };
         Assert.Equal(error, MotionTargetBindingResolver.ResolveContinuousMoveWaitCondition(parameter, Context).Error);
-
-        parameter = new MotionWaitConditionParameter { Mode = "Variable", Left = new ResourceValue("n"), Operator = "==" };
-        Assert.Equal("比较符无效: ==", MotionTargetBindingResolver.ResolveContinuousMoveWaitCondition(parameter, Context).Error);
-        parameter.Operator = "!=";
-        Assert.Equal("右值未设置", MotionTargetBindingResolver.ResolveContinuousMoveWaitCondition(parameter, Context).Error);
     }
 
     [Fact]

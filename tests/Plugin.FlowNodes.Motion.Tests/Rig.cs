@@ -42,9 +42,10 @@ internal sealed class Rig
         Path = System.IO.Path.GetTempFileName();
         File.WriteAllText(Path, Machine);
         MachineFile = new MachineDefinitionFile(Path);
-        Hardware = HandleTable.FromDefinition(MachineFile.Capture());
+        var definition = MachineFile.Capture();
+        Hardware = HandleTable.FromDefinition(definition);
         Coordinator = new SimulatedCoordinator(Hardware, Registry);
-        Endpoints = new EndpointDirectory(MachineFile.Capture());
+        Endpoints = new EndpointDirectory(definition);
         Context = new FlowContext(null, (percent, message) => { lock (Progress) Progress.Add(percent); });
         Store = new SlotMapStore(MachineFile, MachineFile, Log, Registry);
         Participant = new MotionNodesRuntimeParticipant(Store, Log);

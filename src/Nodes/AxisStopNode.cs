@@ -51,15 +51,26 @@ public class AxisStopNode : FlowNodeBase
                 target.Axis.Name + ":" + GetModeText(target.StopMode)));
             Logger?.Info($"[动作开始] 轴停止：{targetText}");
 
-            // Axes are stopped one after another. An exception or cancellation partway leaves the
-            // remaining axes unstopped.
+            // Axes are stopped one after another, each without the flow token; a failed stop does
+            // not keep the remaining axes from being stopped, and the first failure is rethrown.
+            System.Exception? stopError = null;
             foreach (var target in stopTargets)
             {
-                if (target.StopMode == AxisStopMode.Decelerate)
-                    await target.Axis.StopAsync(ct);
-                else
-                    await target.Axis.ImmediateStopAsync(ct);
+                try
+                {
+                    if (target.StopMode == AxisStopMode.Decelerate)
+                        await target.Axis.StopAsync(CancellationToken.None);
+                    else
+                        await target.Axis.ImmediateStopAsync(CancellationToken.None);
+                }
+                catch (System.Exception ex)
+                {
+                    stopError ??= ex;
+                }
             }
+
+            if (stopError is not null)
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(stopError);
 
             Logger?.Info($"[动作完成] 轴停止：{targetText}");
             return Success(null, "Out");

@@ -71,8 +71,8 @@ public class ArcMoveNode : FlowNodeBase
     public MotionParametersParameter MotionParameters { get; set; } = new()
     {
         Velocity = LiteralValue.OfDouble(30),
-        Acceleration = LiteralValue.OfDouble(0.001),
-        Deceleration = LiteralValue.OfDouble(0.001)
+        Acceleration = LiteralValue.OfDouble(1000),
+        Deceleration = LiteralValue.OfDouble(1000)
     };
 
     private readonly IHardwareHandleTable? _hardwareHandles;

@@ -55,7 +55,7 @@ public class ContinuousMoveNode : FlowNodeBase
     {
         // Parameters, end condition and axis are resolved in that order before any motion, so a
         // bad setting fails the node without the axis ever starting.
-        var (velocity, startVelocity, endVelocity, waitCompleted, motionError) = ResolveMotionParameters(context);
+        var (velocity, acceleration, deceleration, waitCompleted, motionError) = ResolveMotionParameters(context);
         if (motionError is not null)
         {
             return Failure(motionError);
@@ -74,8 +74,8 @@ public class ContinuousMoveNode : FlowNodeBase
         }
 
         var direction = Direction;
-        // Direction is applied only by flipping the sign of the cruise velocity; start and end
-        // velocities are passed through unchanged. For example, 20 mm/s with Negative sends -20.
+        // Direction is applied only by flipping the sign of the cruise velocity; acceleration and
+        // deceleration are passed through unchanged. For example, 20 mm/s with Negative sends -20.
         var signedVelocity = direction == ContinuousMoveDirection.Negative
             ? -velocity
             : velocity;
@@ -83,7 +83,7 @@ public class ContinuousMoveNode : FlowNodeBase
 
         try
         {
-            var started = await axisHandle.JogAsync(signedVelocity, startVelocity, endVelocity, ct);
+            var started = await axisHandle.JogAsync(signedVelocity, acceleration, deceleration, ct);
             if (!started)
             {
                 return Failure(axisHandle.Name + "连续运动启动失败");
@@ -127,12 +127,14 @@ public class ContinuousMoveNode : FlowNodeBase
         }
         catch (Exception ex)
         {
+            // A failed wait or stop may leave the jog running, so the axis is stopped here too.
+            await StopAxisAfterCancelAsync(axisHandle);
             Logger?.Error($"{axisHandle.Name}连续运动异常: {ex.Message}");
             return Failure(ex.Message);
         }
     }
 
-    private (double Velocity, double StartVelocity, double EndVelocity, bool WaitCompleted, string? Error) ResolveMotionParameters(IFlowContext context) =>
+    private (double Velocity, double Acceleration, double Deceleration, bool WaitCompleted, string? Error) ResolveMotionParameters(IFlowContext context) =>
         MotionTargetBindingResolver.ResolveMotionParameters(
             MotionParameters,
             context);

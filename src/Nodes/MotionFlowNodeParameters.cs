@@ -32,11 +32,11 @@ namespace Plugin.FlowNodes.Motion.Nodes
 
         [Param(Label = "加速度", Kind = ParamKind.Expression, TargetType = typeof(double), Order = 1)]
         [ParamRange(0.001, 100000, Step = 1, Unit = "mm/s²")]
-        public ParamValue Acceleration { get; set; } = LiteralValue.OfDouble(0.01);
+        public ParamValue Acceleration { get; set; } = LiteralValue.OfDouble(1000);
 
         [Param(Label = "减速度", Kind = ParamKind.Expression, TargetType = typeof(double), Order = 2)]
         [ParamRange(0.001, 100000, Step = 1, Unit = "mm/s²")]
-        public ParamValue Deceleration { get; set; } = LiteralValue.OfDouble(0.01);
+        public ParamValue Deceleration { get; set; } = LiteralValue.OfDouble(1000);
 
         /// <summary>
         /// Defaults to true, so a move step blocks until the axis finishes unless the user turns

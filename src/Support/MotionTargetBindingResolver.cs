@@ -15,8 +15,8 @@ internal static class MotionTargetBindingResolver
     /// 与 MotionParametersParameter 的默认值一致。
     /// </summary>
     private const double DefaultVelocity = 10;
-    private const double DefaultAcceleration = 0.01;
-    private const double DefaultDeceleration = 0.01;
+    private const double DefaultAcceleration = 1000;
+    private const double DefaultDeceleration = 1000;
     private const int DefaultTimeMs = 1000;
 
     private static readonly string[] Operators = ["=", "!=", ">", ">=", "<", "<="];

@@ -29,7 +29,7 @@ public interface IMotionAxis : IHardwareHandle
 
     Task ImmediateStopAsync(CancellationToken ct);
 
-    Task<bool> JogAsync(double velocity, double startVelocity, double endVelocity, CancellationToken ct);
+    Task<bool> JogAsync(double velocity, double acceleration, double deceleration, CancellationToken ct);
 
     Task<bool> StartHomeAsync(MotionAxisHomeOptions options, CancellationToken ct);
 

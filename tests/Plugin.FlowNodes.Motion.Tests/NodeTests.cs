@@ -95,6 +95,15 @@ public class NodeTests
         await Task.Delay(50);
         Assert.False(x.IsIdle);
         Assert.True(x.PositionMm < start);
+
+        var broken = new ContinuousMoveNode(rig.Log, rig.Hardware, new BrokenEndpoints()) { Axis = "X", WaitCondition = { Mode = "DI", DiKey = "DI_Door" } };
+        Assert.Equal("IO 通讯中断", (await broken.ExecuteAsync(rig.Context)).ErrorMessage);
+        Assert.True(x.IsIdle);
+    }
+
+    private sealed class BrokenEndpoints : SDM.Equipment.Abstractions.IEndpointDirectory
+    {
+        public SDM.HardwarePackages.Contracts.Endpoints.IoEndpoint? Find(string key) => throw new IOException("IO 通讯中断");
     }
 
     [Fact]

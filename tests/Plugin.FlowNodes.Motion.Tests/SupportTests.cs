@@ -24,7 +24,7 @@ public class SupportTests
     public void Motion_parameters_use_the_class_defaults_and_refuse_non_positive_values_or_a_non_boolean_wait()
     {
         var parameters = new MotionParametersParameter { Velocity = ParamValue.None, WaitForCompletion = ParamValue.None };
-        Assert.Equal((10, 0.01, 0.01, true, null), MotionTargetBindingResolver.ResolveMotionParameters(parameters, Context));
+        Assert.Equal((10, 1000, 1000, true, null), MotionTargetBindingResolver.ResolveMotionParameters(parameters, Context));
 
         parameters.Deceleration = LiteralValue.OfInt(0);
         Assert.Equal("减速度必须大于0", MotionTargetBindingResolver.ResolveMotionParameters(parameters, Context).Error);

@@ -97,7 +97,7 @@ public sealed class SimulatedAxis(SimulatedAxisConfig config) : IMotionAxis
 
     public Task ImmediateStopAsync(CancellationToken ct) => StopAsync(ct);
 
-    public Task<bool> JogAsync(double velocity, double startVelocity, double endVelocity, CancellationToken ct)
+    public Task<bool> JogAsync(double velocity, double acceleration, double deceleration, CancellationToken ct)
     {
         lock (_gate)
         {

@@ -146,7 +146,7 @@ public class ContinuousMoveNode : FlowNodeBase
 
     /// <summary>
     /// Sends the stop without a token, so a cancelled flow cannot block it. Stop errors are logged
-    /// and not thrown, which keeps the cancel failure as the node's result.
+    /// and not thrown, which keeps the cancel or error failure as the node's result.
     /// </summary>
     private async Task StopAxisAfterCancelAsync(IMotionAxis? axis)
     {

@@ -106,7 +106,7 @@ public class ArcMoveNode : FlowNodeBase
         // a missing motion controller.
         if (_motionCoordinator == null)
         {
-            return Failure("轴未运动：运动控制未就绪，插补/联动命令未下发。");
+            return Failure(HardwareAxisBinding.InterpolationNotReady);
         }
 
         // The non-null asserts rely on ResolveTarget returning both axes whenever it returns no

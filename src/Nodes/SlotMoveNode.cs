@@ -65,7 +65,7 @@ public class SlotMoveNode : FlowNodeBase
     {
         // Check the coordinator before anything else, so a flow run without motion control fails
         // with a clear message instead of a null dereference.
-        if (_motionCoordinator == null) return Failure("轴未运动：运动控制未就绪，命令未下发到驱动器。");
+        if (_motionCoordinator == null) return Failure(HardwareAxisBinding.MotionControlNotReady);
         if (SlotMap == null || SlotMap.IsEmpty) return Failure("未指定槽位图");
 
         // An unset, unresolvable or non-integer index fails the node here; a missing value never

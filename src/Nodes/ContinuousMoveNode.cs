@@ -73,13 +73,12 @@ public class ContinuousMoveNode : FlowNodeBase
             return Failure(axisError);
         }
 
-        var direction = Direction;
         // Direction is applied only by flipping the sign of the cruise velocity; acceleration and
         // deceleration are passed through unchanged. For example, 20 mm/s with Negative sends -20.
-        var signedVelocity = direction == ContinuousMoveDirection.Negative
+        var signedVelocity = Direction == ContinuousMoveDirection.Negative
             ? -velocity
             : velocity;
-        Logger?.Info($"[动作开始] 连续运动：轴={axisHandle!.Name}；方向={GetDirectionText(direction)}；速度={signedVelocity}mm/s；等待条件={MotionWaitConditionExecutor.GetWaitConditionSummary(waitCondition)}；等待完成={(waitCompleted ? "是" : "否")}");
+        Logger?.Info($"[动作开始] 连续运动：轴={axisHandle!.Name}；方向={GetDirectionText(Direction)}；速度={signedVelocity}mm/s；等待条件={MotionWaitConditionExecutor.GetWaitConditionSummary(waitCondition)}；等待完成={(waitCompleted ? "是" : "否")}");
 
         try
         {
@@ -99,7 +98,7 @@ public class ContinuousMoveNode : FlowNodeBase
                     // A failed end condition leaves the jog running unless it is stopped here; the
                     // stop ignores the flow token so it still goes out when that token is
                     // cancelled.
-                    await StopAxisAfterCancelAsync(axisHandle);
+                    await StopAxisSafelyAsync(axisHandle);
                     return Failure(waitError);
                 }
 
@@ -122,13 +121,13 @@ public class ContinuousMoveNode : FlowNodeBase
         {
             // Cancellation can arrive during the start, the wait or the stop, so the axis may be
             // moving; it is always sent a stop before the failure is returned.
-            await StopAxisAfterCancelAsync(axisHandle);
+            await StopAxisSafelyAsync(axisHandle);
             return Failure("连续运动被取消");
         }
         catch (Exception ex)
         {
             // A failed wait or stop may leave the jog running, so the axis is stopped here too.
-            await StopAxisAfterCancelAsync(axisHandle);
+            await StopAxisSafelyAsync(axisHandle);
             Logger?.Error($"{axisHandle.Name}连续运动异常: {ex.Message}");
             return Failure(ex.Message);
         }
@@ -148,7 +147,7 @@ public class ContinuousMoveNode : FlowNodeBase
     /// Sends the stop without a token, so a cancelled flow cannot block it. Stop errors are logged
     /// and not thrown, which keeps the cancel or error failure as the node's result.
     /// </summary>
-    private async Task StopAxisAfterCancelAsync(IMotionAxis? axis)
+    private async Task StopAxisSafelyAsync(IMotionAxis? axis)
     {
         if (axis is null)
         {

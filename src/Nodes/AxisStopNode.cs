@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.ExceptionServices;
 using Microsoft.Extensions.DependencyInjection;
 using Plugin.FlowNodes.Motion.Base;
 using System.Collections.Generic;
@@ -19,7 +20,7 @@ namespace Plugin.FlowNodes.Motion.Nodes;
 
 /// <summary>轴停止节点</summary>
 [Transient]
-[FlowNode("AxisStop", SDM.Flow.Abstractions.FlowNodeGroup.Motion, "轴停止", Icon = "Stop", IconAsset = "ImgStop.png")]
+[FlowNode("AxisStop", FlowNodeGroup.Motion, "轴停止", Icon = "Stop", IconAsset = "ImgStop.png")]
 public class AxisStopNode : FlowNodeBase
 {
     private readonly IHardwareHandleTable? _hardwareHandles;
@@ -53,7 +54,7 @@ public class AxisStopNode : FlowNodeBase
 
             // Axes are stopped one after another, each without the flow token; a failed stop does
             // not keep the remaining axes from being stopped, and the first failure is rethrown.
-            System.Exception? stopError = null;
+            Exception? stopError = null;
             foreach (var target in stopTargets)
             {
                 try
@@ -63,14 +64,14 @@ public class AxisStopNode : FlowNodeBase
                     else
                         await target.Axis.ImmediateStopAsync(CancellationToken.None);
                 }
-                catch (System.Exception ex)
+                catch (Exception ex)
                 {
                     stopError ??= ex;
                 }
             }
 
             if (stopError is not null)
-                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(stopError);
+                ExceptionDispatchInfo.Throw(stopError);
 
             Logger?.Info($"[动作完成] 轴停止：{targetText}");
             return Success(null, "Out");
@@ -79,7 +80,7 @@ public class AxisStopNode : FlowNodeBase
         {
             return Failure("轴停止被取消");
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             Logger?.Error("轴停止异常: " + ex.Message);
             return Failure(ex.Message);
@@ -89,7 +90,7 @@ public class AxisStopNode : FlowNodeBase
     private (IReadOnlyList<(IMotionAxis Axis, AxisStopMode StopMode)> Targets, string? Error) ResolveStopTargets(IFlowContext context)
     {
         if (Targets.Count == 0)
-            return (System.Array.Empty<(IMotionAxis, AxisStopMode)>(), "请选择停止轴");
+            return (Array.Empty<(IMotionAxis, AxisStopMode)>(), "请选择停止轴");
         var resolved = new List<(IMotionAxis Axis, AxisStopMode StopMode)>();
         for (var i = 0; i < Targets.Count; i++)
         {
@@ -99,14 +100,14 @@ public class AxisStopNode : FlowNodeBase
                 _hardwareHandles,
                 $"第{i + 1}个停止轴");
             if (axisError is not null)
-                return (System.Array.Empty<(IMotionAxis, AxisStopMode)>(), axisError);
+                return (Array.Empty<(IMotionAxis, AxisStopMode)>(), axisError);
             // An empty variable reference is an error. An empty literal mode instead falls back to
             // the node-level StopMode in ResolveStopMode.
             if (target.StopMode is ResourceValue stopModeResource && stopModeResource.IsEmpty)
-                return (System.Array.Empty<(IMotionAxis, AxisStopMode)>(), "轴" + axis.Name + "停止模式变量未设置");
+                return (Array.Empty<(IMotionAxis, AxisStopMode)>(), "轴" + axis.Name + "停止模式变量未设置");
             var (stopMode, error) = ResolveStopMode(target.StopMode, axis.Name, context);
             if (error is not null)
-                return (System.Array.Empty<(IMotionAxis, AxisStopMode)>(), error);
+                return (Array.Empty<(IMotionAxis, AxisStopMode)>(), error);
             resolved.Add((axis, stopMode));
         }
 
@@ -117,7 +118,7 @@ public class AxisStopNode : FlowNodeBase
             .Select(group => group.First().Axis.Name)
             .ToArray();
         return duplicateAxes.Length > 0
-            ? (System.Array.Empty<(IMotionAxis, AxisStopMode)>(), "停止轴列表包含重复轴: " + string.Join(",", duplicateAxes))
+            ? (Array.Empty<(IMotionAxis, AxisStopMode)>(), "停止轴列表包含重复轴: " + string.Join(",", duplicateAxes))
             : (resolved, null);
     }
 
@@ -149,7 +150,7 @@ public class AxisStopNode : FlowNodeBase
         // Enum.TryParse accepts names case-insensitively and also accepts any numeric string,
         // including values that are not defined. So "5" parses to an unnamed mode, and
         // ExecuteAsync treats anything that isn't Decelerate as an immediate stop.
-        if (System.Enum.TryParse<AxisStopMode>(normalized, true, out var parsedMode))
+        if (Enum.TryParse<AxisStopMode>(normalized, true, out var parsedMode))
             return (parsedMode, null);
 
         // This fallback only handles the Chinese labels shown in the editor options. The "0" and

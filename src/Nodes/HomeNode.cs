@@ -20,7 +20,7 @@ namespace Plugin.FlowNodes.Motion.Nodes
     /// 流程节点-回零
     /// 执行轴的回零操作
     /// </summary>
-    [SDM.Plugin.SDK.Registration.Transient]
+    [Transient]
     [FlowNode("Home", FlowNodeGroup.Motion, "回零", Icon = "Home", IconAsset = "ImgHome.png")]
     public class HomeNode : FlowNodeBase
     {
@@ -59,7 +59,7 @@ namespace Plugin.FlowNodes.Motion.Nodes
         /// <summary>
         /// 执行节点
         /// </summary>
-        public override async System.Threading.Tasks.Task<FlowNodeResult> ExecuteAsync(IFlowContext context, System.Threading.CancellationToken ct = default)
+        public override async Task<FlowNodeResult> ExecuteAsync(IFlowContext context, CancellationToken ct = default)
         {
             // Initialized up front so the catch block can log the axis list even when resolution
             // throws before any axis is known.
@@ -87,12 +87,12 @@ namespace Plugin.FlowNodes.Motion.Nodes
             }
             catch (Exception ex)
             {
-                Logger?.Error("轴[" + FormatAxes(axes) + "]回零异常: " + ex.Message, null);
+                Logger?.Error("轴[" + FormatAxes(axes) + "]回零异常: " + ex.Message);
                 return Failure(ex.Message);
             }
         }
 
-        private async System.Threading.Tasks.Task<FlowNodeResult> ExecuteSequentialAsync(IFlowContext context, IReadOnlyList<IMotionAxis> axes, bool waitForCompletion, System.Threading.CancellationToken ct)
+        private async Task<FlowNodeResult> ExecuteSequentialAsync(IFlowContext context, IReadOnlyList<IMotionAxis> axes, bool waitForCompletion, CancellationToken ct)
         {
             for (int index = 0; index < axes.Count; index++)
             {
@@ -131,7 +131,7 @@ namespace Plugin.FlowNodes.Motion.Nodes
             return Success(0d, "Out");
         }
 
-        private async System.Threading.Tasks.Task<FlowNodeResult> ExecuteParallelAsync(IFlowContext context, IReadOnlyList<IMotionAxis> axes, bool waitForCompletion, System.Threading.CancellationToken ct)
+        private async Task<FlowNodeResult> ExecuteParallelAsync(IFlowContext context, IReadOnlyList<IMotionAxis> axes, bool waitForCompletion, CancellationToken ct)
         {
             if (!waitForCompletion)
             {
@@ -152,7 +152,7 @@ namespace Plugin.FlowNodes.Motion.Nodes
             // on any axis therefore throws before the first HomeAsync is awaited, but tasks
             // created earlier in the Select may already have begun.
             var tasks = axes.Select(axis => axis.HomeAsync(CreateHomeOptions(axis, context, HomeParameters), ct)).ToArray();
-            var allTask = System.Threading.Tasks.Task.WhenAll(tasks);
+            var allTask = Task.WhenAll(tasks);
             // Progress is only indeterminate while waiting. The axis results are read afterwards
             // from the same combined task.
             await MotionProgressReporter.TrackIndeterminateAsync(context, allTask, ct, "多轴回零中...");

@@ -75,7 +75,7 @@ public class TorqueStopNode : FlowNodeBase
             // failure and not logged as an error.
             return Failure("扭矩停止被取消");
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             Logger?.Error($"{axisHandle.Name}扭矩停止异常: {ex.Message}");
             return Failure(ex.Message);

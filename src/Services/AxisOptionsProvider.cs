@@ -37,10 +37,10 @@ public sealed class AxisOptionsProvider : IParamOptionsProvider
         // Axes with a blank key are skipped since the key is the stored value. Sorting is by shown
         // name, then by key, so two axes with the same name keep a fixed order.
         return axes
-            .Where((IMotionAxis axis) => !string.IsNullOrWhiteSpace(axis.Key))
-            .OrderBy((IMotionAxis axis) => DisplayName(axis), StringComparer.CurrentCultureIgnoreCase)
-            .ThenBy((IMotionAxis axis) => axis.Key, StringComparer.OrdinalIgnoreCase)
-            .Select((IMotionAxis axis) => new ParamOptionInfo
+            .Where(axis => !string.IsNullOrWhiteSpace(axis.Key))
+            .OrderBy(axis => DisplayName(axis), StringComparer.CurrentCultureIgnoreCase)
+            .ThenBy(axis => axis.Key, StringComparer.OrdinalIgnoreCase)
+            .Select(axis => new ParamOptionInfo
             {
                 Value = axis.Key,
                 Label = DisplayName(axis),

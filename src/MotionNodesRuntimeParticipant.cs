@@ -14,12 +14,12 @@ internal sealed class MotionNodesRuntimeParticipant : ISdmRuntimeParticipant
     /// <summary>
     /// 槽位图存储。
     /// </summary>
-    private ISlotMapStore? _slotMapStore;
+    private readonly ISlotMapStore _slotMapStore;
 
     /// <summary>
     /// 日志服务。
     /// </summary>
-    private ILogService? _logger;
+    private readonly ILogService _logger;
 
     /// <summary>
     /// 构造运动流程节点参与者。
@@ -52,10 +52,10 @@ internal sealed class MotionNodesRuntimeParticipant : ISdmRuntimeParticipant
         ct.ThrowIfCancellationRequested();
 
         // 启动阶段加载所有命名层位图。
-        _slotMapStore!.Load();
+        _slotMapStore.Load();
         // This is logged only after Load returns. If loading throws, the exception propagates out
         // of InitializeAsync and no completion message is written.
-        _logger!.Info("运动流程节点初始化完成，命名层位图已加载");
+        _logger.Info("运动流程节点初始化完成，命名层位图已加载");
         return Task.CompletedTask;
     }
 

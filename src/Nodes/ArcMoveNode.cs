@@ -124,7 +124,7 @@ public class ArcMoveNode : FlowNodeBase
         try
         {
             var result = await _motionCoordinator.ArcMoveAsync(
-                xAxis, yAxis!,
+                xAxis, yAxis,
                 endXMm, endYMm,
                 centerXMm, centerYMm,
                 Direction == "CW",
